@@ -10,6 +10,79 @@ using System.Threading;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Reflection;
+using Microsoft.Win32;
+
+static class Program
+{
+    public static string CustomUrl;
+
+    [STAThread]
+    static void Main(string[] args)
+    {
+        bool uninstall = false;
+        foreach (string arg in args) {
+            if (arg.Equals("/uninstall", StringComparison.OrdinalIgnoreCase))
+                uninstall = true;
+            else if (arg.StartsWith("/url=", StringComparison.OrdinalIgnoreCase))
+                CustomUrl = arg.Substring(5);
+        }
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(uninstall ? (Form)new ModernUninstaller() : new ModernInstaller());
+    }
+
+    // 寫入目前使用者的解除安裝項目，讓 Windows 設定可直接啟動解除安裝精靈
+    public static void RegisterApp(string installDir, string iconPath, string setupPath, string appName)
+    {
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\YouTubeDownloader")) {
+            key.SetValue("DisplayName", appName);
+            key.SetValue("DisplayIcon", iconPath);
+            key.SetValue("InstallLocation", installDir);
+            key.SetValue("UninstallString", "\"" + setupPath + "\" /uninstall");
+        }
+    }
+
+    public static void RegDel(string subKey)
+    {
+        Registry.CurrentUser.DeleteSubKeyTree(subKey, false);
+    }
+
+    // Writes the .lnk in the Shell Link binary format itself ([MS-SHLLINK]): a header, a LinkInfo
+    // with the local path, then the working folder and the icon. A shortcut that cannot be
+    // written is skipped.
+    public static void CreateLnk(string lnkPath, string targetPath, string iconPath, string workingDir)
+    {
+        byte[] ansiPath = System.Text.Encoding.Default.GetBytes(targetPath + "\0");
+        byte[] widePath = System.Text.Encoding.Unicode.GetBytes(targetPath + "\0");
+        int basePathOffset = 0x24 + 0x11, suffixOffset = basePathOffset + ansiPath.Length;
+        int widePathOffset = suffixOffset + 1, wideSuffixOffset = widePathOffset + widePath.Length;
+        try {
+            using (BinaryWriter w = new BinaryWriter(File.Create(lnkPath))) {
+                w.Write(0x4C);
+                w.Write(new Guid("00021401-0000-0000-C000-000000000046").ToByteArray());
+                w.Write(0x02 | 0x10 | 0x40 | 0x80); // HasLinkInfo | HasWorkingDir | HasIconLocation | IsUnicode
+                w.Write(new byte[36]); // attributes, three times, file size, icon index
+                w.Write(1); // ShowCommand: normal
+                w.Write(new byte[12]); // hot key, reserved
+
+                // LinkInfo: header, VolumeID (fixed drive, empty label), paths, empty suffixes
+                foreach (int v in new int[] { wideSuffixOffset + 2, 0x24, 1, 0x24, basePathOffset, 0, suffixOffset, widePathOffset, wideSuffixOffset, 0x11, 3, 0, 0x10 })
+                    w.Write(v);
+                w.Write((byte)0);
+                w.Write(ansiPath);
+                w.Write((byte)0);
+                w.Write(widePath);
+                w.Write((short)0);
+
+                foreach (string s in new string[] { workingDir, iconPath }) {
+                    w.Write((short)s.Length);
+                    w.Write(System.Text.Encoding.Unicode.GetBytes(s));
+                }
+                w.Write(0);
+            }
+        } catch {}
+    }
+}
 
 public class ModernInstaller : Form
 {
