@@ -15,7 +15,7 @@ using Xunit;
 // Drives the real windows. tests/run.sh runs them with HOME at a fresh temporary folder.
 public class InstallerTests
 {
-    const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\YouTubeDownloader";
+    internal const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\YouTubeDownloader";
 
     [Fact]
     public void DownloadSourcePrefersCommandLineThenConfigThenDefault()
@@ -242,7 +242,7 @@ public class UninstallerTests
     {
         string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "YouTube Downloader");
         string[] keys = {
-            @"Software\Microsoft\Windows\CurrentVersion\Uninstall\YouTubeDownloader",
+            InstallerTests.UninstallKey,
             @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{D3F982A1-5E4C-4B71-9C3E-812C45F20E77}_is1"
         };
         Directory.CreateDirectory(Path.Combine(dir, "lang"));
