@@ -179,14 +179,21 @@ public class ModernUninstaller : Form
 
                 if (!string.IsNullOrEmpty(safeToDelete))
                 {
-                    // The folder is deleted by a separate hidden cmd process that waits one second
-                    // and then runs rd. This lets this window close and release its own files
-                    // inside the folder first. Because the result is never checked, the completion
-                    // message appears whether or not the folder was actually removed.
-                    Process.Start(new ProcessStartInfo("cmd.exe", "/c timeout /t 1 /nobreak >nul & rd /s /q \"" + safeToDelete + "\"")
-                    {
-                        WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true
-                    });
+                    // The folder is deleted by a separate hidden cmd process, started once this
+                    // window has closed, that waits one second and then runs rd. This lets this
+                    // process exit and release its own files inside the folder first. Because the
+                    // result is never checked, the completion message appears whether or not the
+                    // folder was actually removed.
+                    this.FormClosed += delegate (object fs, FormClosedEventArgs fe) {
+                        try
+                        {
+                            Process.Start(new ProcessStartInfo("cmd.exe", "/c timeout /t 1 /nobreak >nul & rd /s /q \"" + safeToDelete + "\"")
+                            {
+                                WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true
+                            });
+                        }
+                        catch { }
+                    };
                 }
             }
             catch { }

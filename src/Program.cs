@@ -456,7 +456,19 @@ public class ModernInstaller : Form
         if (File.Exists(localZip))
         {
             UpdateProgress(30, "正在從本機離線檔案解壓縮組件...", localZip);
-            ZipFile.ExtractToDirectory(localZip, targetDir);
+            using (ZipArchive archive = ZipFile.OpenRead(localZip))
+            {
+                string baseFull = Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                foreach (ZipArchiveEntry entry in archive.Entries)
+                {
+                    string dest = Path.GetFullPath(Path.Combine(baseFull, entry.FullName));
+                    if (!dest.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
+                        throw new IOException("壓縮檔項目路徑位於安裝資料夾之外: " + entry.FullName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                    if (!string.IsNullOrEmpty(entry.Name))
+                        entry.ExtractToFile(dest, true);
+                }
+            }
             localExtracted = true;
         }
         else if (File.Exists(localExe))

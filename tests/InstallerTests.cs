@@ -90,6 +90,7 @@ public class InstallerTests
             File.WriteAllBytes(Path.Combine(beside, "payload.zip"), Zip("lang/zh.txt"));
             string dir = NewDir();
             Install(dir, offline, false);
+            Install(dir, offline, false);
             Assert.Equal("lang/zh.txt", File.ReadAllText(Path.Combine(dir, "lang", "zh.txt")));
 
             File.Delete(Path.Combine(beside, "payload.zip"));
@@ -256,6 +257,10 @@ public class UninstallerTests
             Assert.Equal("確定解除安裝", action.Text);
             action.PerformClick();
             InstallerTests.Pump(() => action.Text == "完成");
+            // The folder holds the running uninstaller, so it is removed only after the window closes.
+            Thread.Sleep(1500);
+            Assert.True(Directory.Exists(dir));
+            form.Close();
         }
         foreach (string lnk in InstallerTests.Shortcuts())
             Assert.False(File.Exists(lnk));
