@@ -34,9 +34,8 @@ public class ModernUninstaller : Form
         // ── 頂部橫幅 ──
         panelHeader = new Panel { Dock = DockStyle.Top, Height = 75, BackColor = Color.White };
         panelHeader.Paint += delegate (object s, PaintEventArgs e) {
-            Pen pen = new Pen(Color.FromArgb(229, 231, 235), 1);
-            try { e.Graphics.DrawLine(pen, 0, panelHeader.Height - 1, panelHeader.Width, panelHeader.Height - 1); }
-            finally { if (pen != null) ((IDisposable)pen).Dispose(); }
+            using (Pen pen = new Pen(Color.FromArgb(229, 231, 235), 1))
+                e.Graphics.DrawLine(pen, 0, panelHeader.Height - 1, panelHeader.Width, panelHeader.Height - 1);
         };
 
         picIcon = new PictureBox { Size = new Size(44, 44), Location = new Point(24, 16), SizeMode = PictureBoxSizeMode.Zoom };
@@ -44,21 +43,13 @@ public class ModernUninstaller : Form
         // clone is kept for the form because the original Icon is disposed right after use.
         try {
             Assembly asm = Assembly.GetExecutingAssembly();
-            Stream icoStream = asm.GetManifestResourceStream("app_icon.ico");
-            try {
+            using (Stream icoStream = asm.GetManifestResourceStream("app_icon.ico")) {
                 if (icoStream != null) {
-                    Icon ico = new Icon(icoStream, new Size(44, 44));
-                    try {
+                    using (Icon ico = new Icon(icoStream, new Size(44, 44))) {
                         this.Icon = (Icon)ico.Clone();
                         picIcon.Image = ico.ToBitmap();
                     }
-                    finally {
-                        if (ico != null) ((IDisposable)ico).Dispose();
-                    }
                 }
-            }
-            finally {
-                if (icoStream != null) ((IDisposable)icoStream).Dispose();
             }
         } catch { }
 
@@ -72,9 +63,8 @@ public class ModernUninstaller : Form
         // ── 底部按鈕 ──
         panelFooter = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.FromArgb(244, 245, 247) };
         panelFooter.Paint += delegate (object s, PaintEventArgs e) {
-            Pen pen = new Pen(Color.FromArgb(229, 231, 235), 1);
-            try { e.Graphics.DrawLine(pen, 0, 0, panelFooter.Width, 0); }
-            finally { if (pen != null) ((IDisposable)pen).Dispose(); }
+            using (Pen pen = new Pen(Color.FromArgb(229, 231, 235), 1))
+                e.Graphics.DrawLine(pen, 0, 0, panelFooter.Width, 0);
         };
 
         btnCancel = new Button { Text = "取消", Size = new Size(80, 32), Location = new Point(390, 14), FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Color.FromArgb(55, 65, 81), Cursor = Cursors.Hand };

@@ -126,11 +126,8 @@ public class ModernInstaller : Form
         // 1. Header
         panelHeader = new Panel() { Dock = DockStyle.Top, Height = 84, BackColor = Color.White };
         panelHeader.Paint += (s, e) => {
-            Pen borderPen = new Pen(Color.FromArgb(229, 231, 235), 1);
-            try {
+            using (Pen borderPen = new Pen(Color.FromArgb(229, 231, 235), 1)) {
                 e.Graphics.DrawLine(borderPen, 0, 83, panelHeader.Width, 83);
-            } finally {
-                if (borderPen != null) borderPen.Dispose();
             }
         };
         
@@ -168,11 +165,8 @@ public class ModernInstaller : Form
         // 2. Footer
         panelFooter = new Panel() { Dock = DockStyle.Bottom, Height = 64, BackColor = Color.FromArgb(244, 245, 247) };
         panelFooter.Paint += (s, e) => {
-            Pen borderPen = new Pen(Color.FromArgb(229, 231, 235), 1);
-            try {
+            using (Pen borderPen = new Pen(Color.FromArgb(229, 231, 235), 1)) {
                 e.Graphics.DrawLine(borderPen, 0, 0, panelFooter.Width, 0);
-            } finally {
-                if (borderPen != null) borderPen.Dispose();
             }
         };
 
@@ -239,15 +233,12 @@ public class ModernInstaller : Form
         };
         btnBrowse.FlatAppearance.BorderColor = Color.FromArgb(209, 213, 219);
         btnBrowse.Click += (s, e) => {
-            FolderBrowserDialog dlg = new FolderBrowserDialog();
-            try {
+            using (FolderBrowserDialog dlg = new FolderBrowserDialog()) {
                 dlg.Description = "選擇 YouTube 影音下載器 的安裝目錄";
                 dlg.SelectedPath = txtPath.Text;
                 if (dlg.ShowDialog() == DialogResult.OK) {
                     txtPath.Text = dlg.SelectedPath;
                 }
-            } finally {
-                if (dlg != null) dlg.Dispose();
             }
         };
         pnlWelcome.Controls.Add(btnBrowse);
