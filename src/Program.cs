@@ -5,8 +5,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Diagnostics;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Threading;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Reflection;
@@ -52,8 +52,8 @@ static class Program
     // written is skipped.
     public static void CreateLnk(string lnkPath, string targetPath, string iconPath, string workingDir)
     {
-        byte[] ansiPath = System.Text.Encoding.Default.GetBytes(targetPath + "\0");
-        byte[] widePath = System.Text.Encoding.Unicode.GetBytes(targetPath + "\0");
+        byte[] ansiPath = Encoding.Default.GetBytes(targetPath + "\0");
+        byte[] widePath = Encoding.Unicode.GetBytes(targetPath + "\0");
         int basePathOffset = 0x24 + 0x11, suffixOffset = basePathOffset + ansiPath.Length;
         int widePathOffset = suffixOffset + 1, wideSuffixOffset = widePathOffset + widePath.Length;
         try {
@@ -76,7 +76,7 @@ static class Program
 
                 foreach (string s in new string[] { workingDir, iconPath }) {
                     w.Write((short)s.Length);
-                    w.Write(System.Text.Encoding.Unicode.GetBytes(s));
+                    w.Write(Encoding.Unicode.GetBytes(s));
                 }
                 w.Write(0);
             }
@@ -193,7 +193,7 @@ public class ModernInstaller : Form
             Font = new Font("Microsoft JhengHei UI", 9f, FontStyle.Bold)
         };
         btnAction.FlatAppearance.BorderSize = 0;
-        btnAction.Click += new EventHandler(BtnAction_Click);
+        btnAction.Click += BtnAction_Click;
 
         panelFooter.Controls.Add(btnCancel);
         panelFooter.Controls.Add(btnAction);
@@ -412,7 +412,7 @@ public class ModernInstaller : Form
         bool createDesk = chkDesktop.Checked;
         bool createStart = chkStart.Checked;
 
-        System.Threading.ThreadPool.QueueUserWorkItem(delegate(object state) {
+        ThreadPool.QueueUserWorkItem(delegate(object state) {
             try {
                 ExecuteInstall(targetDir, serverUrl, createDesk, createStart);
             } catch (Exception ex) {
@@ -474,7 +474,7 @@ public class ModernInstaller : Form
         if (!localExtracted)
         {
             UpdateProgress(10, "正在連接 Cloudflare Pages 伺服器...", serverUrl);
-            string tempZip = Path.Combine(System.IO.Path.GetTempPath(), "yt_payload_" + Guid.NewGuid().ToString("N") + ".zip");
+            string tempZip = Path.Combine(Path.GetTempPath(), "yt_payload_" + Guid.NewGuid().ToString("N") + ".zip");
             
             try
             {
@@ -564,7 +564,7 @@ public class ModernInstaller : Form
         }
 
         // Save a copy of this installer into target dir for uninstallation
-        string currentExe = System.Windows.Forms.Application.ExecutablePath;
+        string currentExe = Application.ExecutablePath;
         if (File.Exists(currentExe))
         {
             try {
