@@ -116,8 +116,7 @@ public class ModernUninstaller : Form
         lblDetail.Text = "正在結束處理程序並清理檔案捷徑與系統註冊表記錄...";
 
         // 使用計時器延遲執行真實解除安裝，讓畫面平滑展示
-        Timer t = new Timer();
-        t.Interval = 600;
+        Timer t = new Timer { Interval = 600 };
         // The timer is stopped first so that this handler runs exactly once, even though the Tick
         // event would otherwise repeat every 600 ms.
         t.Tick += delegate (object ts, EventArgs te) {
@@ -128,10 +127,8 @@ public class ModernUninstaller : Form
             try
             {
                 // 1. 終止進程
-                Process[] procs = Process.GetProcessesByName("YouTube_Downloader");
-                for (int i = 0; i < procs.Length; i++)
+                foreach (Process p in Process.GetProcessesByName("YouTube_Downloader"))
                 {
-                    Process p = procs[i];
                     // Each Kill is tried on its own and failures are ignored, so a process that
                     // has already exited or cannot be stopped does not halt the removal. The 1500
                     // ms wait gives the process time to release its files before the folder is
